@@ -1,0 +1,5 @@
+namespace RCONPlugin {
+    public interface IRconPacket {
+        string Body { get; }
+    }
+}
