@@ -413,7 +413,7 @@ namespace RCONPlugin
         return null;
       }
 
-      var tcs = new TaskCompletionSource<SourceRconPacket>();
+      var tcs = new TaskCompletionSource<SourceRconPacket>(TaskCreationOptions.RunContinuationsAsynchronously);
       //setup temporary hook to catch server response, also checking ID
       if (!ignoreResponse)
       {
@@ -470,7 +470,7 @@ namespace RCONPlugin
         throw new InvalidOperationException("Can't send a message while not connected");
       }
 
-      var tcs = new TaskCompletionSource<SourceRconPacket>();
+      var tcs = new TaskCompletionSource<SourceRconPacket>(TaskCreationOptions.RunContinuationsAsynchronously);
       //setup temporary hook to catch server response; first match on either ID is the response
       DefaultLogger.Debug($"Source RCON waiting for response from mismatched message...");
       EventHandler<SourceRconPacket> handler = (s, e) =>
