@@ -475,9 +475,9 @@ namespace RCONPlugin
       DefaultLogger.Debug($"Source RCON waiting for response from mismatched message...");
       EventHandler<SourceRconPacket> handler = (s, e) =>
       {
-        // The first packet matching either ID completes the wait, so a reply that arrives before
-        // the auth result decides the outcome.
-        if (e.ID == data.ID || e.ID == AlternateID)
+        // Only an auth response (type 2) matching either ID completes the wait; the empty response
+        // value a server sends first with the request's ID is skipped.
+        if ((e.ID == data.ID || e.ID == AlternateID) && e.Type == SourceRconPacket.PacketType.ExecCommandOrAuthResponse)
         {
           DefaultLogger.Debug($"Source RCON sending mismatched message...");
           this.PacketQueue.TryRemove(data.ID, out var queued);
@@ -524,8 +524,8 @@ namespace RCONPlugin
 
       try
       {
-        // Login succeeds only when the first reply carrying ID 0 or -1 keeps ID 0; a reply with -1
-        // means the password was rejected.
+        // Login succeeds only when the first auth response carrying ID 0 or -1 keeps ID 0; a reply
+        // with -1 means the password was rejected.
         return (await this.SendMismatchedMessage(loginPacket, -1)).ID == loginPacket.ID;
       }
       catch (InvalidOperationException)

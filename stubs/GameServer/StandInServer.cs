@@ -66,8 +66,9 @@ namespace GameServer {
 
         /// <summary>
         /// Packet: int32 size (bytes after it), int32 ID, int32 type, body, 00, 00. An auth packet
-        /// (type 3) gets a type 2 reply with the request's ID, or -1 for a wrong password; a command
-        /// (type 2) gets a type 0 reply with the request's ID and the command as body.
+        /// (type 3) gets, as from a real server, an empty type 0 reply with the request's ID, then a
+        /// type 2 reply with the request's ID, or -1 for a wrong password; a command (type 2) gets a
+        /// type 0 reply with the request's ID and the command as body.
         /// </summary>
         private void ServeSource(TcpClient connection) {
             try {
@@ -84,6 +85,7 @@ namespace GameServer {
                         }
                         string body = Encoding.ASCII.GetString(rest, 0, rest.Length - 2);
                         if (type == 3) {
+                            WriteSourcePacket(stream, id, 0, "");
                             WriteSourcePacket(stream, body == this.password ? id : -1, 2, "");
                         } else if (type == 2) {
                             WriteSourcePacket(stream, id, 0, body);
