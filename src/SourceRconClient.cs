@@ -449,9 +449,9 @@ namespace RCONPlugin
 
       DefaultLogger.Debug($"Source RCON done sending message...");
 
-      // There is no timeout; if the link drops or no packet with this ID arrives, this await never
-      // completes.
-      return await tcs.Task;
+      // There is no timeout; if no packet with this ID arrives while the link stays up, this await
+      // never completes.
+      return await this.AwaitReply(tcs, data.ID);
     }
 
     private async Task<SourceRconPacket> SendMismatchedMessage(SourceRconPacket data, int AlternateID)
@@ -495,8 +495,25 @@ namespace RCONPlugin
       DefaultLogger.Debug($"Source RCON done sending mismatched message...");
 
       // Waits without timeout; Connect's login loop blocks here if the server never answers the
-      // auth packet.
-      return await tcs.Task;
+      // auth packet while the link stays up.
+      return await this.AwaitReply(tcs, data.ID);
+    }
+
+    /// <summary>
+    /// Waits for the reply that the handler queued under this ID sets; when the link is closed
+    /// first (Disconnect, or a reconnect after it dropped), detaches that handler and gives null.
+    /// </summary>
+    private async Task<SourceRconPacket> AwaitReply(TaskCompletionSource<SourceRconPacket> tcs, int id)
+    {
+      using (this.CancellationTokenSource.Token.Register(() =>
+      {
+        this.PacketQueue.TryRemove(id, out var queued);
+        this.DataReceived -= queued;
+        tcs.TrySetResult(null);
+      }))
+      {
+        return await tcs.Task;
+      }
     }
 
     public async Task<bool> Login()

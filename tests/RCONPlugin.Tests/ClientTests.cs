@@ -120,9 +120,12 @@ namespace RCONPlugin.Tests {
             TaskCompletionSource dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             client.RConDisconnected += (sender, e) => dropped.TrySetResult();
             Task<IRconPacket> loggedInAgain = Wait.ForReply(client, packet => ((SourceRconPacket)packet).ID == 0);
+            // The stand-in answers no type 0 packet, so this request still awaits its reply when the link drops.
+            Task<SourceRconPacket> unanswered = client.SendMessage(new SourceRconPacket(SourceRconPacket.PacketType.Unknown, ""));
 
             server.Stop();
             await dropped.Task.WaitAsync(Wait.Bound);
+            Assert.Null(await unanswered.WaitAsync(Wait.Bound));
             server.Start();
             await loggedInAgain;
             SourceRconPacket reply = await client.SendMessage(new SourceRconPacket(SourceRconPacket.PacketType.ExecCommandOrAuthResponse, "status")).WaitAsync(Wait.Bound);
