@@ -118,10 +118,11 @@ namespace RCONPlugin
 
         var loginStatus = false;
         // Loops until the login packet is answered with a matching ID, so a wrong password keeps
-        // Connect retrying every five seconds.
+        // Connect retrying every five seconds, until Disconnect (also on a dropped link) cancels
+        // the delay and Connect returns false below.
         while (!loginStatus)
         {
-          await Task.Delay(5000);
+          await Task.Delay(5000, cancellationToken);
           try
           {
             DefaultLogger.Debug($"Attempting login method...");

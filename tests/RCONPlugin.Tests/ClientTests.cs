@@ -92,7 +92,7 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J1_WrongPasswordKeepsConnectRetrying() {
+        public async Task J1_WrongPasswordKeepsConnectRetryingUntilDisconnect() {
             StandInServer server = new StandInServer(47017, "secret");
             server.Start();
             try {
@@ -104,6 +104,9 @@ namespace RCONPlugin.Tests {
                 await refused;
                 await Task.Delay(500);
                 Assert.False(connect.IsCompleted);
+
+                client.Disconnect();
+                Assert.False(await connect.WaitAsync(Wait.Bound));
             } finally {
                 server.Stop();
             }
