@@ -245,9 +245,18 @@ namespace RCONPlugin
           }
 
           DefaultLogger.Debug($"Source RCON ReadSocket reading packet length...");
-          // The count returned here is not checked, so a short read leaves the rest of the length
-          // buffer as zeros and the next read starts mid-stream.
-          await this.stream.ReadAsync(packetLen, 0, 4);
+          // Loops as the data read below does, as one ReadAsync may return fewer than four bytes; a
+          // return of 0 means the peer closed.
+          int lenRead = 0;
+          while (lenRead < 4)
+          {
+            int count = await this.stream.ReadAsync(packetLen, lenRead, 4 - lenRead);
+            if (count == 0)
+            {
+              break;
+            }
+            lenRead += count;
+          }
         }
         catch (ObjectDisposedException)
         {

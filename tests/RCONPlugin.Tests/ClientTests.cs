@@ -1,6 +1,7 @@
 namespace RCONPlugin.Tests {
     using System;
     using System.Net;
+    using System.Net.Sockets;
     using System.Threading.Tasks;
     using GameServer;
     using Xunit;
@@ -72,6 +73,27 @@ namespace RCONPlugin.Tests {
             Assert.Equal(request.ID, reply.ID);
             Assert.Equal(SourceRconPacket.PacketType.Unknown, reply.Type);
             Assert.Equal("maps *", reply.Body);
+        }
+
+        [Fact]
+        public async Task J2_PacketWhoseSizeArrivesInPiecesIsRead() {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 47021);
+            listener.Start();
+            try {
+                SourceRconClient client = new SourceRconClient();
+                Task<IRconPacket> status = Wait.ForReply(client, packet => packet.Body == "status");
+                _ = client.Connect(IPAddress.Loopback, 47021, "secret");
+                using (TcpClient server = await listener.AcceptTcpClientAsync().WaitAsync(Wait.Bound)) {
+                    byte[] packet = new SourceRconPacket(SourceRconPacket.PacketType.Unknown, "status").GetBytes();
+                    await server.GetStream().WriteAsync(packet, 0, 1);
+                    await Task.Delay(500);
+                    await server.GetStream().WriteAsync(packet, 1, packet.Length - 1);
+                    await status;
+                    client.Disconnect();
+                }
+            } finally {
+                listener.Stop();
+            }
         }
     }
 
