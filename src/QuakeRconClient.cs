@@ -2,6 +2,7 @@ namespace RCONPlugin {
     using System;
     using System.Net;
     using System.Net.Sockets;
+    using System.Threading;
     using System.Threading.Tasks;
     using ModuleShared;
 
@@ -24,20 +25,21 @@ namespace RCONPlugin {
         }
 
         private async void ReceivePackets() {
-            // The loop ends once the client is null, either from Disconnect or from a failed
-            // receive below.
-            while (Connected) {
+            UdpClient receiving = this.client;
+            // The loop ends once the client is no longer the one it started with, either from
+            // Disconnect (or a new Connect) or from a failed receive below.
+            while (this.client == receiving) {
                 try {
-                    UdpReceiveResult udpReceiveResult = await client.ReceiveAsync();
+                    UdpReceiveResult udpReceiveResult = await receiving.ReceiveAsync();
                     QuakeRconPacket quakeRconPacket = QuakeRconPacket.Parse(udpReceiveResult.Buffer);
                     if (quakeRconPacket != null) {
                         RConDataReceived.InvokeSafe(this, quakeRconPacket);
                     }
                 } catch {
-                    // Any receive or parse failure closes the socket and ends the loop, which then
-                    // raises RConDisconnected.
-                    this.client.Close();
-                    this.client = null;
+                    // Any receive or parse failure (also Disconnect closing the socket) closes the
+                    // socket and ends the loop, which then raises RConDisconnected.
+                    receiving.Close();
+                    Interlocked.CompareExchange(ref this.client, null, receiving);
                 }
             }
             RConDisconnected.InvokeSafe(this, EventArgs.Empty);
@@ -49,6 +51,8 @@ namespace RCONPlugin {
         public event EventHandler<EventArgs> RConDisconnected;
 
         public void Disconnect() {
+            // Closing ends a pending receive, so the loop stops and raises RConDisconnected.
+            this.client?.Close();
             this.client = null;
         }
 

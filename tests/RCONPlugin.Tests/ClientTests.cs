@@ -209,5 +209,18 @@ namespace RCONPlugin.Tests {
             await dropped.Task.WaitAsync(Wait.Bound);
             Assert.False(client.Connected);
         }
+
+        [Fact]
+        public async Task J5_DisconnectEndsTheLink() {
+            QuakeRconClient client = new QuakeRconClient();
+            TaskCompletionSource dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.RConDisconnected += (sender, e) => dropped.TrySetResult();
+            await client.Connect(IPAddress.Loopback, 47020, "secret");
+
+            client.Disconnect();
+
+            Assert.False(client.Connected);
+            await dropped.Task.WaitAsync(Wait.Bound);
+        }
     }
 }
