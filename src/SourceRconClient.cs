@@ -176,6 +176,12 @@ namespace RCONPlugin
         // once.
         this.RConDisconnected.InvokeSafe(this, System.EventArgs.Empty);
       }
+      else
+      {
+        // A link whose read failed reports not connected; its stream, which owns the socket, is
+        // still closed.
+        this.stream?.Close();
+      }
 
       this.Disconnecting = false;
     }
