@@ -198,7 +198,7 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J5_UnreachablePortEndsTheLink() {
+        public async Task J5_UnreachablePortOrDisconnectEndsTheLink() {
             QuakeRconClient client = new QuakeRconClient();
             TaskCompletionSource dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             client.RConDisconnected += (sender, e) => dropped.TrySetResult();
@@ -208,15 +208,9 @@ namespace RCONPlugin.Tests {
 
             await dropped.Task.WaitAsync(Wait.Bound);
             Assert.False(client.Connected);
-        }
 
-        [Fact]
-        public async Task J5_DisconnectEndsTheLink() {
-            QuakeRconClient client = new QuakeRconClient();
-            TaskCompletionSource dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            client.RConDisconnected += (sender, e) => dropped.TrySetResult();
+            dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             await client.Connect(IPAddress.Loopback, 47020, "secret");
-
             client.Disconnect();
 
             Assert.False(client.Connected);
