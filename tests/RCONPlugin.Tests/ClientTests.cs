@@ -7,7 +7,7 @@ namespace RCONPlugin.Tests {
     using Xunit;
 
     // The jobs J1 to J5, through the clients as the example joins them, against the stand-in game
-    // server on 127.0.0.1, each class on a port of its own. A Source connect takes about 12 s.
+    // server on 127.0.0.1, each server on a port of its own. A Source connect takes about 12 s.
     internal static class Wait {
         public static readonly TimeSpan Bound = TimeSpan.FromSeconds(30);
 
