@@ -174,7 +174,7 @@ namespace RCONPlugin
 
         // Raised only when the client was still connected, so calling Disconnect twice notifies
         // once.
-        this.RConDisconnected.InvokeSafe(this, System.EventArgs.Empty);
+        this.RConDisconnected.InvokeSafe(this, EventArgs.Empty);
       }
       else
       {
@@ -357,7 +357,7 @@ namespace RCONPlugin
         }
 
         this.DataReceived.InvokeSafe(this, packet);
-        this.RConDataReceived.InvokeSafe(this, (IRconPacket)packet);
+        this.RConDataReceived.InvokeSafe(this, packet);
 
         //is this a server response?
         if (packet.Type == SourceRconPacket.PacketType.Unknown)
