@@ -73,8 +73,8 @@ namespace RCONPlugin {
                 PacketType = QuakeRconPacket.PacketTypes.rcon
             };
             byte[] dgram = sendingPacket.GetBytes();
-            int x = await this.client.SendAsync(dgram, dgram.Length);
-            if (x != dgram.Length) {
+            int sent = await this.client.SendAsync(dgram, dgram.Length);
+            if (sent != dgram.Length) {
                 System.Diagnostics.Debug.WriteLine("Short message send");
             }
         }
