@@ -6,7 +6,7 @@ namespace RCONPlugin.Tests {
     using GameServer;
     using Xunit;
 
-    // The jobs J1 to J5, through the clients as the example joins them, against the stand-in game
+    // The clients, used as the example uses them, against the stand-in game
     // server on 127.0.0.1, each server on a port of its own. A Source connect takes about 12 s.
     internal static class Wait {
         public static readonly TimeSpan Bound = TimeSpan.FromSeconds(30);
@@ -47,13 +47,13 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public void J1_ConnectWithTheRightPasswordLogsIn() {
+        public void ConnectWithTheRightPasswordLogsIn() {
             Assert.True(this.fixture.Connected);
             Assert.True(this.fixture.Client.Connected);
         }
 
         [Fact]
-        public async Task J2_CommandsComeBackOnRConDataReceived() {
+        public async Task CommandsComeBackOnRConDataReceived() {
             Task<IRconPacket> status = Wait.ForReply(this.fixture.Client, packet => packet.Body == "status");
             Task<IRconPacket> say = Wait.ForReply(this.fixture.Client, packet => packet.Body == "say hi");
 
@@ -65,7 +65,7 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J2_SendMessageOfAPacketReturnsTheReplyWithItsID() {
+        public async Task SendMessageOfAPacketReturnsTheReplyWithItsID() {
             SourceRconPacket request = new SourceRconPacket(SourceRconPacket.PacketType.ExecCommandOrAuthResponse, "maps *");
 
             SourceRconPacket reply = await this.fixture.Client.SendMessage(request).WaitAsync(Wait.Bound);
@@ -76,7 +76,7 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J2_PacketWhoseSizeArrivesInPiecesIsRead() {
+        public async Task PacketWhoseSizeArrivesInPiecesIsRead() {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 47021);
             listener.Start();
             try {
@@ -99,7 +99,7 @@ namespace RCONPlugin.Tests {
 
     public class SourceLoginTests {
         [Fact]
-        public async Task J1_BadArgumentsOrNoLinkFailAtOnce() {
+        public async Task BadArgumentsOrNoLinkFailAtOnce() {
             SourceRconClient client = new SourceRconClient();
 
             foreach (Task<bool> connect in new[] {
@@ -114,7 +114,7 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J1_WrongPasswordKeepsConnectRetryingUntilDisconnect() {
+        public async Task WrongPasswordKeepsConnectRetryingUntilDisconnect() {
             StandInServer server = new StandInServer(47017, "secret");
             server.Start();
             try {
@@ -137,7 +137,7 @@ namespace RCONPlugin.Tests {
 
     public class SourceLinkTests {
         [Fact]
-        public async Task J3_ReconnectsAfterServerRestartAndDisconnectNotifiesOnce() {
+        public async Task ReconnectsAfterServerRestartAndDisconnectNotifiesOnce() {
             StandInServer server = new StandInServer(47018, "secret");
             server.Start();
             SourceRconClient client = new SourceRconClient();
@@ -167,7 +167,7 @@ namespace RCONPlugin.Tests {
 
     public class QuakeTests {
         [Fact]
-        public async Task J4_CommandsComeBackAsPrintReplies() {
+        public async Task CommandsComeBackAsPrintReplies() {
             StandInServer server = new StandInServer(47019, "secret");
             server.Start();
             try {
@@ -193,12 +193,12 @@ namespace RCONPlugin.Tests {
         }
 
         [Fact]
-        public async Task J4_SendMessageBeforeConnectThrows() {
+        public async Task SendMessageBeforeConnectThrows() {
             await Assert.ThrowsAsync<InvalidOperationException>(() => new QuakeRconClient().SendMessage("status"));
         }
 
         [Fact]
-        public async Task J5_UnreachablePortOrDisconnectEndsTheLink() {
+        public async Task UnreachablePortOrDisconnectEndsTheLink() {
             QuakeRconClient client = new QuakeRconClient();
             TaskCompletionSource dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             client.RConDisconnected += (sender, e) => dropped.TrySetResult();

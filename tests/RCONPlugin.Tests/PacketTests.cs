@@ -3,7 +3,7 @@ namespace RCONPlugin.Tests {
     using System.Text;
     using Xunit;
 
-    // J6: the packet formats, as public calls.
+    // The packet formats, as public calls.
     public class PacketTests {
         [Fact]
         public void QuakeMessageIsHeaderRconPasswordCommandAndNul() {
